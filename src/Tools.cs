@@ -321,3 +321,24 @@ namespace Shared
 
 
 }
+
+namespace Tools
+{
+    using System;
+
+    /// <summary>
+    /// Extension forms of Shared.Tools.Time.RoundDown and Shared.Tools.MathExtend.RoundUp
+    /// </summary>
+    public static class Extensions
+    {
+        public static DateTime RoundDown(this DateTime dt, TimeSpan d)
+        {
+            return Shared.Tools.Time.RoundDown(dt, d);
+        }
+
+        public static int RoundUp(this double value)
+        {
+            return Shared.Tools.MathExtend.RoundUp(value);
+        }
+    }
+}

@@ -2,7 +2,7 @@ using Microsoft.Azure.Management.Compute.Fluent;
 using System;
 using Microsoft.Azure.Management.ResourceManager.Fluent;
 using Shared;
-using Shared.SmartScale;
+using static Shared.SmartScale;
 using System.Security.Cryptography;
 
 namespace IxraVex.Shared
@@ -50,6 +50,7 @@ namespace IxraVex.Shared
             AutoScale simu = new AutoScale(Guid.Parse("11111111-0000-0000-0000-000000000000"), "Simulation") { Break = true, Simulation = true,
                SimulationWriteSiteCollectionData = true};
             simu.ScaleParameters = new TenantConfiguration.SiteCollectionConfiguration.ScaleParameter() { SessionsPerWorker = 10 };
+            simu.Test_GenerateTestData();
             simu.SimulateTestRun(DateTime.Parse("2018/1/2 06:00"), DateTime.Parse("2018/1/2 18:00"));
             
             new AutoScale(Guid.Parse("22222222-0000-0000-0000-000000000000"), "Obtevel") {Break = true, Simulation = false,

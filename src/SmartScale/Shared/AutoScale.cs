@@ -12,16 +12,12 @@ using Microsoft.Azure.Management.Compute.Fluent.Models;
 using Microsoft.Azure.Management.ResourceManager.Fluent;
 using Microsoft.Azure.Management.ResourceManager.Fluent.Authentication;
 using Microsoft.Azure.Management.ResourceManager.Fluent.Core;
-using Microsoft.Azure.Management.ResourceManager.Fluent.Management;
 using Microsoft.Rest;
 using Newtonsoft.Json;
 using Shared;
 using Tools;
-using WVD;
-using WVD.AgentApi;
 using static Shared.LicenseReport;
 using static Shared.LogAnalytics;
-using static Crypto.Functions;
 using System.Reflection;
 using Microsoft.Azure.Management.Compute.Fluent;
 using System.Dynamic;
@@ -43,30 +39,30 @@ namespace Shared
                 if (endPointKey.CitrixMode == 0)
                 {
                     if (endPointKey.Guid == Guid.Empty) { Log.Error(endPointKey.Guid, "The wvd tenant could not be found or is disabled: ", MethodBase.GetCurrentMethod().Name); continue; }
-                    if ((WVD.WVD.AppSecret != endPointKey.LoginClientKey || WVD.WVD.AppId != endPointKey.LoginClientId || WVD.WVD.TenantId != endPointKey.LoginAzureAdId.ToString()))
+                    if ((WVD.AppSecret != endPointKey.LoginClientKey || WVD.AppId != endPointKey.LoginClientId || WVD.TenantId != endPointKey.LoginAzureAdId.ToString()))
                     {
-                        WVD.WVD.AppId = endPointKey.LoginClientId;
-                        WVD.WVD.AppSecret = endPointKey.LoginClientKey;
-                        WVD.WVD.TenantId = endPointKey.LoginAzureAdId.ToString();
+                        WVD.AppId = endPointKey.LoginClientId;
+                        WVD.AppSecret = endPointKey.LoginClientKey;
+                        WVD.TenantId = endPointKey.LoginAzureAdId.ToString();
                         LastArmSubscriptionRefresh = DateTime.MinValue;
-                        WVD.WVD.ResetAuthentication();
+                        WVD.ResetAuthentication();
                     }
 
                     // refresh contect if needed
                     bool renewArmToken = false;
-                    if (DateTime.UtcNow > LastArmSubscriptionRefresh.AddMinutes(int.Parse(ConfigurationManager.AppSettings["AzureControl-RefreshConfigurationEachMinutes"])) || !WVD.WVD.IsAuthenticated())
+                    if (DateTime.UtcNow > LastArmSubscriptionRefresh.AddMinutes(int.Parse(ConfigurationManager.AppSettings["AzureControl-RefreshConfigurationEachMinutes"])) || !WVD.IsAuthenticated())
                     {
                         renewArmToken = true;
                         LastArmSubscriptionRefresh = DateTime.UtcNow;
                         _tenantConfiguration = new TenantConfiguration().GetTenantConfiguration(tenant);
                     }
 
-                    WVD.WVD.GetWvd2Resources(renewArmToken).GetAwaiter().GetResult();
+                    WVD.GetWvd2Resources(renewArmToken).GetAwaiter().GetResult();
 
                     DateTime now = DateTime.UtcNow;
                     try
                     {
-                        foreach (WVD.V2.HostPool hostPool in WVD.WVD.Wvd2.HostPools)
+                        foreach (WVD.V2.HostPool hostPool in WVD.Wvd2.HostPools)
                         {
                             TenantConfiguration.SiteCollectionConfiguration tenantConfiguration = _tenantConfiguration.SiteCollectionConfigurations.FirstOrDefault(n => string.Equals(n.Name, hostPool.FullHostPoolName, StringComparison.CurrentCultureIgnoreCase));
 
@@ -88,7 +84,7 @@ namespace Shared
                                 Log.Info($"Setting host pool time zone to UTC while not other configuration was found. Host pool: {hostPool.FullHostPoolName}", MethodBase.GetCurrentMethod().Name);
                             }
 
-                            foreach (WVD.V2.SessionHost sessionHost in WVD.WVD.Wvd2.SessionHosts.Where(n => n.HostPoolId == hostPool.HostPoolId))
+                            foreach (WVD.V2.SessionHost sessionHost in WVD.Wvd2.SessionHosts.Where(n => n.HostPoolId == hostPool.HostPoolId))
                             {
                                 try
                                 {
