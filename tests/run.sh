@@ -1,0 +1,17 @@
+#!/usr/bin/env bash
+# Builds the program and the tests, starts the Azure stand-in, runs the tests under Mono
+# and prints "N passed, N failed". Exit code 1 where a test fails.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+dotnet build tests/SmartScale.Tests.csproj -nologo -v q
+out=tests/bin/Debug/net48
+runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+rm -f "$out/results.xml"
+status=0
+(cd "$out" && mono "$runner" SmartScale.Tests.dll -noshadow -xml results.xml) || status=$?
+python3 - "$out/results.xml" <<'PY'
+import sys, xml.etree.ElementTree as ET
+a = ET.parse(sys.argv[1]).getroot().find("assembly")
+print(f"{a.get('passed')} passed, {a.get('failed')} failed, {a.get('skipped')} skipped")
+PY
+exit $status
