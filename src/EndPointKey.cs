@@ -99,7 +99,7 @@ namespace Shared
         {
             using (var db = new ScContext())
             {
-                return db.EndPointKeys.Where(x => x.IsEnabled).Select(x => x.Guid).ToList();
+                return db.EndPointKeys.Where(x => x.IsEnabled).Select(x => x.Tenant).ToList();
             }
         }
 
