@@ -1,8 +1,11 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using Shared;
 using Xunit;
 
@@ -65,6 +68,82 @@ namespace SmartScale.Tests
         public void Dispose()
         {
             Console.SetOut(_original);
+        }
+    }
+
+    /// <summary>
+    /// The Azure stand-in (stubs/azure) that tests/run.sh starts with tests/azure-state.json
+    /// </summary>
+    public abstract class AzureTest : DatabaseTest
+    {
+        protected const string AadTenant = "0a0a0a0a-0000-4000-8000-000000000001";
+        protected const string AppId = "0c0c0c0c-0000-4000-8000-000000000001";
+        protected const string AppSecret = "standin-secret";
+        protected const string Subscription = "5b5b5b5b-0000-4000-8000-000000000001";
+        private const string StandInUrl = "http://127.0.0.1:18080/";
+
+        protected AzureTest()
+        {
+            using (var client = new HttpClient())
+            {
+                client.PostAsync(StandInUrl + "_reset", new StringContent("")).Result.EnsureSuccessStatusCode();
+            }
+        }
+
+        protected static JObject StandInState(string merge = null)
+        {
+            using (var client = new HttpClient())
+            {
+                var response = merge == null ? client.GetAsync(StandInUrl + "_state").Result : client.PostAsync(StandInUrl + "_state", new StringContent(merge)).Result;
+                return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+            }
+        }
+
+        protected static string PowerState(string vm)
+        {
+            return (string)StandInState().SelectToken("$..virtualMachines[?(@.name == '" + vm + "')].powerState");
+        }
+
+        protected static string VmId(int number)
+        {
+            return "11110000-0000-4000-8000-00000000000" + number;
+        }
+
+        protected static EndPointKey AddKey(Guid tenant, string configuration = "{}")
+        {
+            var key = new EndPointKey { Guid = Guid.NewGuid(), Tenant = tenant, Key = "key-" + tenant, IsEnabled = true, CitrixMode = 0, LoginAzureAdId = AadTenant, LoginClientId = AppId, LoginClientKey = AppSecret, Configuration = configuration };
+            Assert.True(key.SaveAdd());
+            return key;
+        }
+    }
+
+    /// <summary>
+    /// Sets app settings of the test process for the life of the object
+    /// </summary>
+    public sealed class AppSetting : IDisposable
+    {
+        private readonly string _key;
+        private readonly string _old;
+
+        public AppSetting(string key, string value)
+        {
+            _key = key;
+            _old = ConfigurationManager.AppSettings[key];
+            Set(key, value);
+        }
+
+        private static void Set(string key, string value)
+        {
+            var configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            configuration.AppSettings.Settings.Remove(key);
+            if (value != null) configuration.AppSettings.Settings.Add(key, value);
+            configuration.Save();
+            ConfigurationManager.RefreshSection("appSettings");
+        }
+
+        public void Dispose()
+        {
+            Set(_key, _old);
         }
     }
 }

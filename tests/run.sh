@@ -7,8 +7,10 @@ dotnet build tests/SmartScale.Tests.csproj -nologo -v q
 out=tests/bin/Debug/net48
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 rm -f "$out/results.xml"
+eval "$(bash stubs/azure/start.sh tests/azure-state.json)"
+trap 'bash stubs/azure/stop.sh' EXIT
 status=0
-(cd "$out" && mono "$runner" SmartScale.Tests.dll -noshadow -xml results.xml) || status=$?
+(cd "$out" && MONO_REGISTRY_PATH="$XDG_CONFIG_HOME/registry" mono "$runner" SmartScale.Tests.dll -noshadow -xml results.xml) || status=$?
 python3 - "$out/results.xml" <<'PY'
 import sys, xml.etree.ElementTree as ET
 a = ET.parse(sys.argv[1]).getroot().find("assembly")

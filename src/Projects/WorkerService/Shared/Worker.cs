@@ -184,7 +184,7 @@ namespace Shared
                         client.Timeout = 4000; //4 seconds
                         client.Headers.Add("Metadata", "true");
                         client.Headers.Add(HttpRequestHeader.ContentType, "application/json");
-                        var body = client.DownloadString("http://169.254.169.254/metadata/instance?api-version=2017-08-01");
+                        var body = client.DownloadString(ConfigurationManager.AppSettings["AzureControl-InstanceMetadataUrl"] ?? "http://169.254.169.254/metadata/instance?api-version=2017-08-01");
                         var obj = JObject.Parse(body);
                         Id = Guid.Parse(obj["compute"]["vmId"].ToString());
                         Name = obj["compute"]["name"].ToString().ToUpper();
