@@ -1,8 +1,10 @@
 using System;
 using System.Configuration;
+using System.Configuration.Internal;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -134,11 +136,11 @@ namespace SmartScale.Tests
 
         private static void Set(string key, string value)
         {
-            var configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            configuration.AppSettings.Settings.Remove(key);
-            if (value != null) configuration.AppSettings.Settings.Add(key, value);
-            configuration.Save();
-            ConfigurationManager.RefreshSection("appSettings");
+            // Mono builds appSettings anew on each read from its client configuration, and refreshes none from the file
+            var system = typeof(ConfigurationManager).GetFields(BindingFlags.NonPublic | BindingFlags.Static).First(f => f.FieldType == typeof(IInternalConfigSystem)).GetValue(null);
+            var settings = ((Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system)).AppSettings.Settings;
+            settings.Remove(key);
+            if (value != null) settings.Add(key, value);
         }
 
         public void Dispose()
