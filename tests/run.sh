@@ -9,6 +9,9 @@ runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 rm -f "$out/results.xml"
 eval "$(bash stubs/azure/start.sh tests/azure-state.json)"
 trap 'bash stubs/azure/stop.sh' EXIT
+# the machine's MachineGuid, which Worker.GetVmInfoFromMachine reads from the registry, for this run
+mkdir -p "$XDG_CONFIG_HOME/registry/LocalMachine/software/microsoft/cryptography"
+echo '<values><value name="MachineGuid" type="string">4d4d4d4d-0000-4000-8000-000000000001</value></values>' > "$XDG_CONFIG_HOME/registry/LocalMachine/software/microsoft/cryptography/values.xml"
 status=0
 (cd "$out" && MONO_REGISTRY_PATH="$XDG_CONFIG_HOME/registry" mono "$runner" SmartScale.Tests.dll -noshadow -xml results.xml) || status=$?
 python3 - "$out/results.xml" <<'PY'
