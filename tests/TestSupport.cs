@@ -22,7 +22,7 @@ namespace SmartScale.Tests
     {
         static DatabaseTest()
         {
-            File.Delete("SmartScale.Tests.db");
+            File.Delete("SmartScale.db");
             using (var db = new ScContext())
             {
                 db.Database.Initialize(true);

@@ -102,22 +102,25 @@ namespace SmartScale.Tests
             Guid tenant = Guid.NewGuid();
             Assert.True(new Worker { Id = Guid.NewGuid(), Tenant = tenant, SiteCollection = "Licensed", Name = "LOCAL", LocalTimeZoneId = "UTC", LastUpdateUtc = DateTime.UtcNow, LastSessionDataUtc = DateTime.UtcNow }.SaveChanges());
             var autoScale = new Shared.SmartScale.AutoScale(tenant, "Licensed") { Break = true };
-
-            // unlicensed: nothing is reported
-            autoScale.Test_SetActivWorkerAndShouldWorker(1, 3);
-            autoScale.DoScale();
-
-            autoScale.SmartScaleLicense = new Crypto.SmartScaleLicense { WorkerCount = 3, ReportToVendor = 1, HostName = "smartscale.example.com" };
-            foreach (int shouldWorker in new[] { 3, 2, 3, 6 })
+            using (new AppSetting("LicenseReport-WorkspaceId", "77770000-0000-4000-8000-000000000002"))
+            using (new AppSetting("LicenseReport-SharedKey", "dmVuZG9yLXdvcmtzcGFjZS1rZXk="))
             {
-                autoScale.Test_SetActivWorkerAndShouldWorker(1, shouldWorker);
+                // unlicensed: nothing is reported
+                autoScale.Test_SetActivWorkerAndShouldWorker(1, 3);
                 autoScale.DoScale();
+
+                autoScale.SmartScaleLicense = new Crypto.SmartScaleLicense { WorkerCount = 3, ReportToVendor = 1, HostName = "smartscale.example.com" };
+                foreach (int shouldWorker in new[] { 3, 2, 3, 6 })
+                {
+                    autoScale.Test_SetActivWorkerAndShouldWorker(1, shouldWorker);
+                    autoScale.DoScale();
+                }
+                autoScale.Dispose();
+                Assert.True(WaitUntil(() => Records("SmartScaleLicense").Length >= 2));
+                System.Threading.Thread.Sleep(1000);
             }
-            autoScale.Dispose();
 
             // one local worker is online: 2 then, capped at the licence, 3
-            Assert.True(WaitUntil(() => Records("SmartScaleLicense").Length >= 2));
-            System.Threading.Thread.Sleep(1000);
             var records = Records("SmartScaleLicense");
             Assert.Equal(new[] { 2, 3 }, records.Select(r => (int)r["LicenseUsedByHostPoolMaxCount"]).OrderBy(n => n));
             Assert.All(records, r => Assert.Equal("smartscale.example.com", (string)r["Host"]));
@@ -127,7 +130,11 @@ namespace SmartScale.Tests
         [Fact]
         public void AlertMailAndPartnerLinkReachTheirServices()
         {
-            Shared.Tools.SendAlertMessage("<b>VM down</b>", "Alert").GetAwaiter().GetResult();
+            using (new AppSetting("SendGrid-ApiKey", "SG.standin-key"))
+            using (new AppSetting("SendGrid-Receiver", "ops@example.com;admin@example.com"))
+            {
+                Shared.Tools.SendAlertMessage("<b>VM down</b>", "Alert").GetAwaiter().GetResult();
+            }
             var mail = StandInState()["mails"].Single();
             Assert.Equal("no-reply@example.com", (string)mail["from"]);
             Assert.Equal(new[] { "ops@example.com", "admin@example.com" }, mail["to"].Select(t => (string)t));
