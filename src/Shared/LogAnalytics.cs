@@ -49,7 +49,8 @@ namespace Shared
                         client.DefaultRequestHeaders.Add("Log-Type", logType);
                         client.DefaultRequestHeaders.Add("Authorization", "SharedKey " + workspaceId + ":" + signature);
                         client.DefaultRequestHeaders.Add("x-ms-date", date);
-                        client.DefaultRequestHeaders.Add("time-generated-field", timeStampField ?? "");
+                        if (!string.IsNullOrEmpty(timeStampField))
+                            client.DefaultRequestHeaders.Add("time-generated-field", timeStampField);
 
                         var httpContent = new ByteArrayContent(content);
                         httpContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");

@@ -13,7 +13,7 @@ metadata) and from what it was sent since. /_state (GET, or POST to merge top-le
 
 usage: azure_standin.py STATE_JSON RUN_DIR PORT
 """
-import base64, copy, hashlib, hmac, json, os, socket, ssl, subprocess, sys, threading, time, uuid
+import base64, hashlib, hmac, json, os, ssl, subprocess, sys, threading, time, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit, parse_qs, unquote
 
