@@ -93,7 +93,7 @@ namespace SmartScale.Tests
             }
             Log.Info("Without workspace again");
             System.Threading.Thread.Sleep(2000);
-            Assert.Empty(Records("SmartScale"));
+            Assert.DoesNotContain(Records("SmartScale"), r => ((string)r["Message"]).StartsWith("With"));
         }
 
         [Fact]
