@@ -21,12 +21,13 @@ namespace Shared.Sqlite
     public class SqliteConfiguration : DbConfiguration
     {
         public const string ProviderName = "System.Data.SQLite";
+        public static readonly DbProviderServices ProviderServices = (DbProviderServices)((IServiceProvider)SQLiteProviderFactory.Instance).GetService(typeof(DbProviderServices));
 
         public SqliteConfiguration()
         {
             SetProviderFactory(ProviderName, SQLiteFactory.Instance);
             SetProviderFactory(ProviderName + ".EF6", SQLiteProviderFactory.Instance);
-            SetProviderServices(ProviderName, (DbProviderServices)((IServiceProvider)SQLiteProviderFactory.Instance).GetService(typeof(DbProviderServices)));
+            SetProviderServices(ProviderName, ProviderServices);
             SetMigrationSqlGenerator(ProviderName, () => new SqliteMigrationSqlGenerator());
         }
     }
@@ -57,7 +58,7 @@ namespace Shared.Sqlite
                 }
                 else if (operation is HistoryOperation history)
                 {
-                    var services = (DbProviderServices)((IServiceProvider)SQLiteProviderFactory.Instance).GetService(typeof(DbProviderServices));
+                    var services = SqliteConfiguration.ProviderServices;
                     var manifest = services.GetProviderManifest(providerManifestToken);
                     foreach (DbModificationCommandTree commandTree in history.CommandTrees)
                     {
