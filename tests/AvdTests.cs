@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Newtonsoft.Json;
 using Shared;
 using Xunit;
 
@@ -101,6 +102,8 @@ namespace SmartScale.Tests
             Assert.False(readBack.Properties.AllowNewSession);
             Assert.Equal(WVD.V2.SessionHostStatus.Available, readBack.Properties.Status);
             Assert.Equal(3, readBack.Properties.Sessions);
+            Assert.Equal("Word", JsonConvert.DeserializeObject<WVD.V2.App>("{\"properties\":{\"friendlyName\":\"Word\"}}").Properties.FriendlyName);
+            Assert.Equal("Desktop", JsonConvert.DeserializeObject<WVD.V2.Desktop>("{\"properties\":{\"friendlyName\":\"Desktop\"}}").Properties.FriendlyName);
 
             using (var log = new LogCapture())
             {

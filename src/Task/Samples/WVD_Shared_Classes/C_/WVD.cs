@@ -886,7 +886,6 @@ namespace Shared  // Do not change namespace, or you will need to change all imp
                 [JsonIgnore]
                 public string ShortName { get { return ((this.Name??"").Split('/')?.Length > 1) ? this.Name.Split('/')[1] : "unknown"; } }
 
-                [JsonIgnore]
                 [JsonProperty("properties")]
                 public AppProperties Properties { get; set; }
 
@@ -948,7 +947,6 @@ namespace Shared  // Do not change namespace, or you will need to change all imp
                 [JsonIgnore]
                 public Guid AppGroupId { get { return WVD.GetMd5HashAsGuid(WVD.GetPartOfId(this.Id, 2) + "/" + WVD.GetPartOfId(this.Id, 4) + "/" + WVD.GetPartOfId(this.Id, 8)); } }
 
-                [JsonIgnore]
                 [JsonProperty("properties")]
                 public DesktopProperties Properties { get; set; }
 
