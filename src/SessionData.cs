@@ -59,6 +59,7 @@ namespace Shared
                     var status = db.SessionTestDatas.FirstOrDefault(v => v.Date == date);
                     if (status == null)
                     {
+                        Date = date;
                         WorkerStartingOrRunning = 1;
                         ShouldSessionCountAll = -1;
                         ShouldSessionLoad = -1;

@@ -154,16 +154,48 @@ namespace SmartScale.Tests
         [Fact]
         public void AlwaysOffConditionDeallocatesTheIdleVms()
         {
-            var autoScale = AutoScale(2, 2);
-            autoScale.AlwaysOffConditions = new List<AlwaysOffCondition> { new AlwaysOffCondition { Enabled = true, TimeFromMinutes = 0, TimeToMinutes = 1440 } };
-            try
+            var local = new Worker { Id = Guid.NewGuid(), Tenant = _tenant, SiteCollection = "Pool", Name = "LOCAL", IsAzure = false, LocalTimeZoneId = "UTC", LastUpdateUtc = DateTime.UtcNow, LastSessionDataUtc = DateTime.UtcNow, UpdatePowerState = "" };
+            Assert.True(local.SaveChanges());
+            using (var log = new LogCapture())
             {
-                Assert.True(WaitUntil(() => PowerState("vm1") == "deallocated", 45));
-                Assert.Equal("running", PowerState("vm4"));
+                var autoScale = AutoScale(2, 2);
+                autoScale.AlwaysOffConditions = new List<AlwaysOffCondition> { new AlwaysOffCondition { Enabled = true, TimeFromMinutes = 0, TimeToMinutes = 1440 } };
+                try
+                {
+                    Assert.True(WaitUntil(() => PowerState("vm1") == "deallocated", 45));
+                    Assert.Equal("running", PowerState("vm4"));
+                }
+                finally
+                {
+                    autoScale.Dispose();
+                }
+                // neither the busy VM nor the local worker is asked to deallocate
+                Assert.Empty(log.Lines("Skipping deallocation of worker VM4"));
             }
-            finally
+            Assert.Equal("", new Worker(local.Id).UpdatePowerState);
+        }
+
+        [Fact]
+        public void AutoScaleGoesOnAfterARoundFails()
+        {
+            using (var log = new LogCapture())
             {
-                autoScale.Dispose();
+                Shared.SmartScale.AutoScale autoScale;
+                using (new AppSetting("AzureControl-SessionTimeBackValidInMinutes", null))
+                {
+                    autoScale = AutoScale(15, 2);
+                    autoScale.Schedules = new List<Schedule> { new Schedule { Enabled = true, WorkerCount = 4, TimeFromMinutes = 0, TimeToMinutes = 1440 } };
+                    autoScale.SmartScaleLicense = new Crypto.SmartScaleLicense { WorkerCount = 10 };
+                    Assert.True(WaitUntil(() => log.Lines("Site collection: Pool - AutoScale task failed").Any(), 30));
+                }
+                try
+                {
+                    Assert.True(WaitUntil(() => PowerState("vm2") == "running" && PowerState("vm3") == "running", 45));
+                }
+                finally
+                {
+                    autoScale.Dispose();
+                }
             }
         }
     }

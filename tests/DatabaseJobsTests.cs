@@ -113,7 +113,7 @@ namespace SmartScale.Tests
 
             using (var log = new LogCapture())
             {
-                Assert.Null(new TenantConfiguration().GetTenantConfiguration(Guid.NewGuid()));
+                Assert.Empty(new TenantConfiguration().GetTenantConfiguration(Guid.NewGuid()).SiteCollectionConfigurations);
                 Assert.Single(log.Lines("Cannot get configuration. Using default settings."));
             }
         }
@@ -131,7 +131,8 @@ namespace SmartScale.Tests
 
             var empty = new SessionTestData(date);
             Assert.Equal(new[] { 1, -1, -1, 0 }, new[] { empty.WorkerStartingOrRunning, empty.ShouldSessionCountAll, empty.IsSessionLoad, empty.IsScaleDownTime });
-            Assert.True(new SessionTestData { Date = date, ActiveWorker = 3, ShouldSessionCountAll = 12 }.SaveChanges());
+            empty.ShouldSessionCountAll = 12;
+            Assert.True(empty.SaveChanges());
             Assert.Equal(12, new SessionTestData(date).ShouldSessionCountAll);
 
             var state = new SessionState { Tenant = Guid.NewGuid(), LocalTime = date, SessionCountAll = 4 };

@@ -49,6 +49,9 @@ namespace SmartScale.Tests
             var info = new Shared.SmartScale.WorkerInfo(worker.Id);
             Assert.Equal(new[] { 4, 30 }, new[] { info.SessionCountAll, info.Load });
             Assert.Equal(TimeZoneInfo.ConvertTimeFromUtc(now, TimeZoneInfo.FindSystemTimeZoneById("Europe/Berlin")), info.LastResponseLocalTime);
+            var neverReported = new Worker { Id = Guid.NewGuid(), Tenant = Guid.NewGuid(), SiteCollection = "Pool", Name = "W4", LocalTimeZoneId = "UTC", LastUpdateUtc = now };
+            Assert.True(neverReported.SaveChanges());
+            Assert.Null(new Shared.SmartScale.WorkerInfo(neverReported.Id).LastResponseLocalTime);
             var pool = new Shared.SmartScale.WorkerInfo(tenant, "Pool");
             Assert.Equal(new[] { 6, 20 }, new[] { pool.SessionCountAll, pool.Load });
             var sessions = new Shared.SmartScale.WorkerInfo().WorkInfoFromSessions(worker.Id);

@@ -405,7 +405,7 @@ namespace Shared
                 using (ScContext scContext = new ScContext())
                 {
                     DateTime dateMin = DateTime.UtcNow.AddSeconds(-90);
-                    List<Worker> workers = scContext.Workers.Where(w => w.Tenant == this.Tenant && w.SiteCollection.ToLower() == SiteCollection.ToLower() && !w.IsInMaintenance && w.LastSessionDataUtc > dateMin).ToList();
+                    List<Worker> workers = scContext.Workers.Where(w => w.Tenant == this.Tenant && w.SiteCollection.ToLower() == SiteCollection.ToLower() && w.IsAzure && !w.IsInMaintenance && w.LastSessionDataUtc > dateMin && w.LastSessionCountAll < 1 /*0 sessions*/).ToList();
 
                     if (workers.Any())
                     {
@@ -940,108 +940,115 @@ namespace Shared
 
                 while (true)
                 {
-                    if (!Break)
+                    try
                     {
-                        DateTime timeNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _timeZone);
-
-                        int dayOfWeek = timeNow.DayOfWeek.GetHashCode();
-                        int minuteOfDay = timeNow.Hour * 60 + timeNow.Minute;
-
-                        if (ScaleParameters.Enabled)
+                        if (!Break)
                         {
-                            TenantConfiguration.SiteCollectionConfiguration.AlwaysOffCondition alwaysOff = AlwaysOffConditions.Where(n => n.Enabled && (n.Weekday == 7 || n.Weekday == dayOfWeek) && n.TimeFromMinutes <= minuteOfDay && n.TimeToMinutes > minuteOfDay).ToList().OrderBy(n => n.Priority).FirstOrDefault();
+                            DateTime timeNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _timeZone);
 
-                            if (alwaysOff != null && alwaysOff.Enabled)
+                            int dayOfWeek = timeNow.DayOfWeek.GetHashCode();
+                            int minuteOfDay = timeNow.Hour * 60 + timeNow.Minute;
+
+                            if (ScaleParameters.Enabled)
                             {
-                                Log.Info(Tenant, "Site collection: " + SiteCollection + " - AlwaysOffCondition is true. Shutting down Azure workers without connections", MethodBase.GetCurrentMethod().Name);
-                                _workerRunningOrStarting = 0;
-                                DoShutdown();
-                            }
-                            else
-                            {
-                                SiteCollectionState siteCollectionState = new SiteCollectionState().GetNewestSiteCollectionState(this.Tenant, SiteCollection);
-                                if (siteCollectionState != null)
+                                TenantConfiguration.SiteCollectionConfiguration.AlwaysOffCondition alwaysOff = AlwaysOffConditions.Where(n => n.Enabled && (n.Weekday == 7 || n.Weekday == dayOfWeek) && n.TimeFromMinutes <= minuteOfDay && n.TimeToMinutes > minuteOfDay).ToList().OrderBy(n => n.Priority).FirstOrDefault();
+
+                                if (alwaysOff != null && alwaysOff.Enabled)
                                 {
-
-                                    _sessionNowDateTimeLocal = siteCollectionState.LocalTime;
-                                    _sessionNowDateTimeUtc = TimeZoneInfo.ConvertTimeToUtc(_sessionNowDateTimeLocal, _timeZone);
-
-                                    if (_sessionNowDateTimeUtc > DateTime.UtcNow.AddMinutes(20))
+                                    Log.Info(Tenant, "Site collection: " + SiteCollection + " - AlwaysOffCondition is true. Shutting down Azure workers without connections", MethodBase.GetCurrentMethod().Name);
+                                    _workerRunningOrStarting = 0;
+                                    DoShutdown();
+                                }
+                                else
+                                {
+                                    SiteCollectionState siteCollectionState = new SiteCollectionState().GetNewestSiteCollectionState(this.Tenant, SiteCollection);
+                                    if (siteCollectionState != null)
                                     {
-                                        DateTime fromLocalTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _timeZone);
 
-                                        Log.Warning(Tenant, "Site collection: " + SiteCollection + " - Has data int the future. This could cause by a change of the time zone. Removing data never then local time " + fromLocalTime.ToString(), MethodBase.GetCurrentMethod().Name);
+                                        _sessionNowDateTimeLocal = siteCollectionState.LocalTime;
+                                        _sessionNowDateTimeUtc = TimeZoneInfo.ConvertTimeToUtc(_sessionNowDateTimeLocal, _timeZone);
 
-                                        // Delete data
-
-                                        try
+                                        if (_sessionNowDateTimeUtc > DateTime.UtcNow.AddMinutes(20))
                                         {
-                                            using (ScContext scContext = new ScContext())
+                                            DateTime fromLocalTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _timeZone);
+
+                                            Log.Warning(Tenant, "Site collection: " + SiteCollection + " - Has data int the future. This could cause by a change of the time zone. Removing data never then local time " + fromLocalTime.ToString(), MethodBase.GetCurrentMethod().Name);
+
+                                            // Delete data
+
+                                            try
                                             {
-                                                var states = scContext.SiteCollectionStates.Where(s => s.Tenant == Tenant && s.SiteCollection.ToUpper() == SiteCollection.ToUpper() && s.LocalTime > fromLocalTime);
-                                                if (states.Any())
+                                                using (ScContext scContext = new ScContext())
                                                 {
-                                                    scContext.SiteCollectionStates.RemoveRange(states); scContext.SaveChanges();
+                                                    var states = scContext.SiteCollectionStates.Where(s => s.Tenant == Tenant && s.SiteCollection.ToUpper() == SiteCollection.ToUpper() && s.LocalTime > fromLocalTime);
+                                                    if (states.Any())
+                                                    {
+                                                        scContext.SiteCollectionStates.RemoveRange(states); scContext.SaveChanges();
+                                                    }
                                                 }
                                             }
-                                        }
-                                        catch (Exception)
-                                        {
-                                            Log.Error(Tenant, "Site collection: " + SiteCollection + " - Deleting failed", MethodBase.GetCurrentMethod().Name);
-                                        }
-
-                                    }
-
-                                    TimeSpan timeSpan = _sessionNowDateTimeUtc.Subtract(DateTime.UtcNow);
-                                    if (timeSpan.TotalMinutes > int.Parse(ConfigurationManager.AppSettings["AzureControl-SessionTimeBackValidInMinutes"]) || timeSpan.TotalMinutes > -int.Parse(ConfigurationManager.AppSettings["AzureControl-SessionTimeBackValidInMinutes"]))
-                                    {
-                                        if (doAutoScaleForLocalTime != _sessionNowDateTimeLocal)
-                                        {
-                                            Log.Info(Tenant, "Site collection: " + SiteCollection + " - Starting AutoScale task for local time " + _sessionNowDateTimeLocal.ToString(), MethodBase.GetCurrentMethod().Name);
-
-                                            UpdateSessionVariables();
-
-                                            int tempWorkerActive = _workerActive;
-                                            bool tempIsScaleDownTime = _isScaleDownTime;
-                                            int tempWorkerRunningOrStarting = _workerRunningOrStarting;
-                                            CalculateNeededWorkerCount();
-                                            if (tempWorkerActive != _workerActive || tempIsScaleDownTime != _isScaleDownTime || tempWorkerRunningOrStarting != _workerRunningOrStarting || tempWorkerActive != _workerRunningOrStarting)
+                                            catch (Exception)
                                             {
-                                                Log.Info(Tenant, "Site collection: " + SiteCollection + " - parameters changed.Info - workerActive: " + tempWorkerActive.ToString() + " _workerActive: " + _workerActive.ToString() + " workerRunningOrStarting: " + tempWorkerRunningOrStarting.ToString() + " _workerRunningOrStarting: " + _workerRunningOrStarting.ToString() + " isScaleDownTime != _isScaleDownTime: " + (tempIsScaleDownTime != _isScaleDownTime).ToString(), MethodBase.GetCurrentMethod().Name);
-                                                Log.Info(Tenant, "Site collection: " + SiteCollection + " - parameters changed. Handle start/stop/logoff of virtual machines if needed", MethodBase.GetCurrentMethod().Name);
-                                                DoScale();
+                                                Log.Error(Tenant, "Site collection: " + SiteCollection + " - Deleting failed", MethodBase.GetCurrentMethod().Name);
                                             }
 
-                                            doAutoScaleForLocalTime = _sessionNowDateTimeLocal;
+                                        }
+
+                                        TimeSpan timeSpan = _sessionNowDateTimeUtc.Subtract(DateTime.UtcNow);
+                                        if (timeSpan.TotalMinutes > int.Parse(ConfigurationManager.AppSettings["AzureControl-SessionTimeBackValidInMinutes"]) || timeSpan.TotalMinutes > -int.Parse(ConfigurationManager.AppSettings["AzureControl-SessionTimeBackValidInMinutes"]))
+                                        {
+                                            if (doAutoScaleForLocalTime != _sessionNowDateTimeLocal)
+                                            {
+                                                Log.Info(Tenant, "Site collection: " + SiteCollection + " - Starting AutoScale task for local time " + _sessionNowDateTimeLocal.ToString(), MethodBase.GetCurrentMethod().Name);
+
+                                                UpdateSessionVariables();
+
+                                                int tempWorkerActive = _workerActive;
+                                                bool tempIsScaleDownTime = _isScaleDownTime;
+                                                int tempWorkerRunningOrStarting = _workerRunningOrStarting;
+                                                CalculateNeededWorkerCount();
+                                                if (tempWorkerActive != _workerActive || tempIsScaleDownTime != _isScaleDownTime || tempWorkerRunningOrStarting != _workerRunningOrStarting || tempWorkerActive != _workerRunningOrStarting)
+                                                {
+                                                    Log.Info(Tenant, "Site collection: " + SiteCollection + " - parameters changed.Info - workerActive: " + tempWorkerActive.ToString() + " _workerActive: " + _workerActive.ToString() + " workerRunningOrStarting: " + tempWorkerRunningOrStarting.ToString() + " _workerRunningOrStarting: " + _workerRunningOrStarting.ToString() + " isScaleDownTime != _isScaleDownTime: " + (tempIsScaleDownTime != _isScaleDownTime).ToString(), MethodBase.GetCurrentMethod().Name);
+                                                    Log.Info(Tenant, "Site collection: " + SiteCollection + " - parameters changed. Handle start/stop/logoff of virtual machines if needed", MethodBase.GetCurrentMethod().Name);
+                                                    DoScale();
+                                                }
+
+                                                doAutoScaleForLocalTime = _sessionNowDateTimeLocal;
+                                            }
+                                        }
+                                        else
+                                        {
+                                            Log.Warning(Tenant, "Cannot AutoScale site collection " + SiteCollection + " because the time difference is to high (" + timeSpan.TotalMinutes.ToString() + " minutes)", MethodBase.GetCurrentMethod().Name);
+
+                                            if (ScaleParameters.MinimumWorkerCount > 0)
+                                            {
+                                                Log.Info(Tenant, "Try to correct worker count for: " + SiteCollection + " Current parameters: MinimumWorkerCount: " + ScaleParameters.MinimumWorkerCount.ToString() + " - Last reported: _workerActive: " + _workerActive.ToString() + " - _workerRunningOrStarting: " + _workerRunningOrStarting.ToString() + "", MethodBase.GetCurrentMethod().Name);
+                                                _workerRunningOrStarting = ScaleParameters.MinimumWorkerCount; // overwrite calculated counts with min worker count
+                                                        Log.Info(Tenant, "Site collection restarting: " + SiteCollection + " - parameters changed. Handle start/stop/logoff of virtual machines if needed", MethodBase.GetCurrentMethod().Name);
+                                                DoScale();
+                                            }
                                         }
                                     }
                                     else
                                     {
-                                        Log.Warning(Tenant, "Cannot AutoScale site collection " + SiteCollection + " because the time difference is to high (" + timeSpan.TotalMinutes.ToString() + " minutes)", MethodBase.GetCurrentMethod().Name);
+                                        Log.Warning(Tenant, "Cannot AutoScale site collection " + SiteCollection + " because of no SiteCollectionData", MethodBase.GetCurrentMethod().Name);
 
-                                        if (ScaleParameters.MinimumWorkerCount > 0)
-                                        {
-                                            Log.Info(Tenant, "Try to correct worker count for: " + SiteCollection + " Current parameters: MinimumWorkerCount: " + ScaleParameters.MinimumWorkerCount.ToString() + " - Last reported: _workerActive: " + _workerActive.ToString() + " - _workerRunningOrStarting: " + _workerRunningOrStarting.ToString() + "", MethodBase.GetCurrentMethod().Name);
-                                            _workerRunningOrStarting = ScaleParameters.MinimumWorkerCount; // overwrite calculated counts with min worker count
-                                                    Log.Info(Tenant, "Site collection restarting: " + SiteCollection + " - parameters changed. Handle start/stop/logoff of virtual machines if needed", MethodBase.GetCurrentMethod().Name);
-                                            DoScale();
-                                        }
                                     }
-                                }
-                                else
-                                {
-                                    Log.Warning(Tenant, "Cannot AutoScale site collection " + SiteCollection + " because of no SiteCollectionData", MethodBase.GetCurrentMethod().Name);
 
-                                }
-
-                            };
-                        }
-                        else
-                        {
-                            Log.Info(Tenant, "Site collection: " + SiteCollection + " Site collection is disabled. Skipping task.", MethodBase.GetCurrentMethod().Name);
-                        }
+                                };
+                            }
+                            else
+                            {
+                                Log.Info(Tenant, "Site collection: " + SiteCollection + " Site collection is disabled. Skipping task.", MethodBase.GetCurrentMethod().Name);
+                            }
                         
 
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error(Tenant, "Site collection: " + SiteCollection + " - AutoScale task failed: " + e.Message, MethodBase.GetCurrentMethod().Name);
                     }
 
                     Thread.Sleep(timeCycleInMilliseconds);
@@ -1360,7 +1367,7 @@ namespace Shared
                 {
                     TimeZoneInfo timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(worker.LocalTimeZoneId);
                     this.LastResponseUtc = worker.LastSessionDataUtc;
-                    this.LastResponseLocalTime = TimeZoneInfo.ConvertTimeFromUtc((DateTime)this.LastResponseUtc, timeZoneInfo);
+                    this.LastResponseLocalTime = this.LastResponseUtc == null ? (DateTime?)null : TimeZoneInfo.ConvertTimeFromUtc((DateTime)this.LastResponseUtc, timeZoneInfo);
 
                     this.SessionCountAll = worker.LastSessionCountAll;
                     this.SessionCountConnected = worker.LastSessionCountConnected;
@@ -1428,7 +1435,7 @@ namespace Shared
             public Guid Tenant { get; set; }
             public int CitrixMode { get; set; }
 
-            public List<SiteCollectionConfiguration> SiteCollectionConfigurations { get; set; }
+            public List<SiteCollectionConfiguration> SiteCollectionConfigurations { get; set; } = new List<SiteCollectionConfiguration>();
 
 
 
@@ -1449,7 +1456,7 @@ namespace Shared
                     Log.Warning(tenant, "Cannot get configuration. Using default settings. Error message: " + e.Message, MethodBase.GetCurrentMethod().Name);
                 }
 
-                return null;
+                return new TenantConfiguration() { Tenant = tenant, CitrixMode = endPointKey.CitrixMode };
             }
 
             public bool SetTenantConfiguration(EndPointKey endPointKey)
