@@ -110,15 +110,15 @@ namespace Shared
                                     worker.IsInMaintenance = !sessionHost.Properties.AllowNewSession;
 
 
-                                    int suspendMaxSeconds = int.Parse(ConfigurationManager.AppSettings["ARM-MaxSuspendMinutes"] ?? "30");
-                                    int waitBeforeIsOkSeconds = int.Parse(ConfigurationManager.AppSettings["ARM-WaitToBeAvailableMinutes"] ?? "0");
-                                    if (waitBeforeIsOkSeconds > 0)
+                                    int suspendMaxMinutes = int.Parse(ConfigurationManager.AppSettings["ARM-MaxSuspendMinutes"] ?? "30");
+                                    int waitBeforeIsOkMinutes = int.Parse(ConfigurationManager.AppSettings["ARM-WaitToBeAvailableMinutes"] ?? "0");
+                                    if (waitBeforeIsOkMinutes > 0)
                                     {
                                         if (sessionHost.Properties.Status == WVD.V2.SessionHostStatus.Unavailable || sessionHost.Properties.Status == WVD.V2.SessionHostStatus.Shutdown)
                                         {
-                                            if (worker.UpdatePowerStateDate != null && worker.UpdatePowerStateDate.Value.AddMinutes(waitBeforeIsOkSeconds) < DateTime.UtcNow)
+                                            if (worker.UpdatePowerStateDate != null && worker.UpdatePowerStateDate.Value.AddMinutes(waitBeforeIsOkMinutes) < DateTime.UtcNow)
                                             {
-                                                if (worker.UpdatePowerStateDate != null && worker.UpdatePowerStateDate.Value.AddMinutes(suspendMaxSeconds) < DateTime.UtcNow)
+                                                if (worker.UpdatePowerStateDate != null && worker.UpdatePowerStateDate.Value.AddMinutes(suspendMaxMinutes) < DateTime.UtcNow)
                                                 {
                                                     Log.Warning(worker.Tenant, $"Worker {worker.Name} didn't get online after the defined time. Resetting suspension", MethodBase.GetCurrentMethod().Name);
                                                     worker.UpdatePowerState = "";
@@ -129,7 +129,7 @@ namespace Shared
                                                 }
                                                 else
                                                 {
-                                                    Log.Warning(worker.Tenant, $"Worker {worker.Name} didn't get online after the defined time. Suspending worker for {suspendMaxSeconds} minutes", MethodBase.GetCurrentMethod().Name);
+                                                    Log.Warning(worker.Tenant, $"Worker {worker.Name} didn't get online after the defined time. Suspending worker for {suspendMaxMinutes} minutes", MethodBase.GetCurrentMethod().Name);
                                                     worker.IsInMaintenance = true;
                                                 }
                                             }
@@ -348,7 +348,7 @@ namespace Shared
             public List<TenantConfiguration.SiteCollectionConfiguration.Schedule> Schedules = new List<TenantConfiguration.SiteCollectionConfiguration.Schedule>();
 
             private int _scaleDownMinCountsCounter = 0;
-            private int _scaleDownnZeroAfterMinutesCounter = 0;
+            private int _scaleDownZeroAfterMinutesCounter = 0;
             private int _decreasingCount = 0;
 
 
@@ -458,7 +458,7 @@ namespace Shared
                                 maxToShutdown = maxToShutdown > onlineWorkersInAzure ? onlineWorkersInAzure : maxToShutdown;
 
                                 Log.Info(Tenant, SiteCollection + $" Try to shutdown up to {maxToShutdown} worker in Azure", MethodBase.GetCurrentMethod().Name);
-                                IEnumerable<Worker> shutDownCandidates = workers.Where(w => w.IsAzure && !w.IsInMaintenance && (w.LastSessionDataUtc ?? DateTime.MinValue) > DateTime.UtcNow.AddSeconds(-90) && w.LastSessionCountAll < 1 /*0 sessions*/).OrderByDescending(w => w.Name).Take((int)maxToShutdown);
+                                IEnumerable<Worker> shutDownCandidates = workers.Where(w => w.IsAzure && !w.IsInMaintenance && (w.LastSessionDataUtc ?? DateTime.MinValue) > DateTime.UtcNow.AddSeconds(-90) && w.LastSessionCountAll < 1 /*0 sessions*/).OrderByDescending(w => w.Name).Take(maxToShutdown);
                                 if (shutDownCandidates.Any())
                                 {
                                     Log.Info(Tenant, SiteCollection + " Shutting down " + shutDownCandidates.Count() + " from max. " + maxToShutdown + " VMs in Azure", MethodBase.GetCurrentMethod().Name);
@@ -531,11 +531,11 @@ namespace Shared
                                     DateTime dateMin = DateTime.UtcNow.AddSeconds(-180);
                                     startupCandidates = ((from w in workers
                                                           join l in scContext.LinkedAzureVms on w.Id equals l.Id
-                                                          select new { w, l }).Where(a => a.w.IsAzure && !a.w.IsInMaintenance && (a.w.LastSessionDataUtc == null || a.w.LastSessionDataUtc < dateMin)).Select(a => a.w)).OrderBy(x => x.Name).Take((int)extraWorkersNeeded);
+                                                          select new { w, l }).Where(a => a.w.IsAzure && !a.w.IsInMaintenance && (a.w.LastSessionDataUtc == null || a.w.LastSessionDataUtc < dateMin)).Select(a => a.w)).OrderBy(x => x.Name).Take(extraWorkersNeeded);
                                 }
                                 else
                                 {
-                                    startupCandidates = workers.Where(w => w.IsAzure && !w.IsInMaintenance && w.LastUpdateUtc > DateTime.UtcNow.AddMinutes(-30) && w.LastSessionDataUtc < DateTime.UtcNow.AddSeconds(-180)).OrderBy(w => w.Name).Take((int)extraWorkersNeeded);
+                                    startupCandidates = workers.Where(w => w.IsAzure && !w.IsInMaintenance && w.LastUpdateUtc > DateTime.UtcNow.AddMinutes(-30) && w.LastSessionDataUtc < DateTime.UtcNow.AddSeconds(-180)).OrderBy(w => w.Name).Take(extraWorkersNeeded);
                                 }
 
 
@@ -605,12 +605,12 @@ namespace Shared
                     if (sessionCountPredictLater * predictedFactor * (1 + ScaleParameters.SecurityServeInPercv) > sessionCountNow && sessionCountPredictLater * predictedFactor > (maxWorkers * ScaleParameters.SessionsPerWorker) && !sessionsAreReleasing)
                     {
                         debugString += "High";
-                        double z1 = (sessionCountPredictLater - sessionCountPredictNow) * predictedFactor * (1 + ScaleParameters.SecurityServeInPercv) * Math.Pow(ScaleParameters.SessionsPerWorker, 3) / (Math.Pow(ScaleParameters.SessionsPerWorker, 3) + _siteCollectionStateNow.SessionCountAll);
+                        double predictedExtraSessions = (sessionCountPredictLater - sessionCountPredictNow) * predictedFactor * (1 + ScaleParameters.SecurityServeInPercv) * Math.Pow(ScaleParameters.SessionsPerWorker, 3) / (Math.Pow(ScaleParameters.SessionsPerWorker, 3) + _siteCollectionStateNow.SessionCountAll);
 
-                        bool xxx = ((double)sessionCountNow - sessionCountLastStartupTimeMinutes) / ScaleParameters.WorkerDefaultStartupTimeInMinutes > (ScaleParameters.SessionsPerWorker * ScaleParameters.SecurityServeInPercv) && ((_workerActive) * ScaleParameters.SessionsPerWorker) < sessionCountNow;
-                        z1 = sessionCountNow > 0 & xxx ? z1 : 0;
+                        bool sessionsRiseFasterThanReserve = ((double)sessionCountNow - sessionCountLastStartupTimeMinutes) / ScaleParameters.WorkerDefaultStartupTimeInMinutes > (ScaleParameters.SessionsPerWorker * ScaleParameters.SecurityServeInPercv) && ((_workerActive) * ScaleParameters.SessionsPerWorker) < sessionCountNow;
+                        predictedExtraSessions = sessionCountNow > 0 & sessionsRiseFasterThanReserve ? predictedExtraSessions : 0;
 
-                        newWorkers = ((sessionCountPredictLater * predictedFactor + z1 + ScaleParameters.AddSessionsForCalculation + ScaleParameters.SecurityServeInPercv * ScaleParameters.SessionsPerWorker - maxWorkers * ScaleParameters.SessionsPerWorker) / ScaleParameters.SessionsPerWorker).RoundUp();
+                        newWorkers = ((sessionCountPredictLater * predictedFactor + predictedExtraSessions + ScaleParameters.AddSessionsForCalculation + ScaleParameters.SecurityServeInPercv * ScaleParameters.SessionsPerWorker - maxWorkers * ScaleParameters.SessionsPerWorker) / ScaleParameters.SessionsPerWorker).RoundUp();
                     }
                     else if (sessionCountNow + ScaleParameters.WorkerDefaultStartupTimeInMinutes * (deltaMax) > ScaleParameters.SessionsPerWorker * (maxWorkers))
                     {
@@ -620,12 +620,12 @@ namespace Shared
                     }
 
 
-                    int zs3 = sessionCountNow > 0.5 * ScaleParameters.SessionsPerWorker ? 0 : 0;
+                    int additionalSecurityServe = sessionCountNow > 0.5 * ScaleParameters.SessionsPerWorker ? 0 : 0;
 
                     // if not all workers are busy (enough) recalculate
-                    if (sessionCountNow + ScaleParameters.AddSessionsForCalculation + (zs3 + ScaleParameters.SecurityServeInPercv) * ScaleParameters.SessionsPerWorker > (_workerActive) * ScaleParameters.SessionsPerWorker)
+                    if (sessionCountNow + ScaleParameters.AddSessionsForCalculation + (additionalSecurityServe + ScaleParameters.SecurityServeInPercv) * ScaleParameters.SessionsPerWorker > (_workerActive) * ScaleParameters.SessionsPerWorker)
                     {
-                        int newWorkerNeededToFillFreeSlots = ((sessionCountNow + ScaleParameters.AddSessionsForCalculation + (zs3 + ScaleParameters.SecurityServeInPercv) * ScaleParameters.SessionsPerWorker) / ScaleParameters.SessionsPerWorker - (_workerActive)).RoundUp();
+                        int newWorkerNeededToFillFreeSlots = ((sessionCountNow + ScaleParameters.AddSessionsForCalculation + (additionalSecurityServe + ScaleParameters.SecurityServeInPercv) * ScaleParameters.SessionsPerWorker) / ScaleParameters.SessionsPerWorker - (_workerActive)).RoundUp();
                         if (newWorkerNeededToFillFreeSlots > newWorkers)
                         {
                             debugString += "Correct ";
@@ -650,20 +650,20 @@ namespace Shared
 
                     if (sessionCountNow == 0)
                     {
-                        _scaleDownnZeroAfterMinutesCounter++;
+                        _scaleDownZeroAfterMinutesCounter++;
                     }
                     else
                     {
-                        _scaleDownnZeroAfterMinutesCounter = 0;
+                        _scaleDownZeroAfterMinutesCounter = 0;
                     }
 
                     if (debug != 0) Console.WriteLine("Con/DisCon: " + ((double)_siteCollectionStateNow.SessionCountDiconnected / (double)_siteCollectionStateNow.SessionCountAll).ToString());
-                    if ((((double)_siteCollectionStateNow.SessionCountDiconnected / (double)_siteCollectionStateNow.SessionCountAll) > ScaleParameters.ScaleDownIfDiscToAllSessionsGreater) || ((Math.Max(_workerRunningOrStarting, _workerActive) * ScaleParameters.SessionsPerWorker) > (sessionCountNow + ScaleParameters.SessionsPerWorker * ScaleParameters.SecurityServeInPercv) && (deltaMax < 0 || (deltaMax == 0 && ((sessionCountPredictNow - sessionCountPredictLater) > (ScaleParameters.SecurityServeInPercv * ScaleParameters.SessionsPerWorker))) || (_decreasingCount > ScaleParameters.ScaleDownNoIncreasingAfterMinutes) || (_scaleDownnZeroAfterMinutesCounter > ScaleParameters.ScaleDownZeroAfterMinutes))))
+                    if ((((double)_siteCollectionStateNow.SessionCountDiconnected / (double)_siteCollectionStateNow.SessionCountAll) > ScaleParameters.ScaleDownIfDiscToAllSessionsGreater) || ((Math.Max(_workerRunningOrStarting, _workerActive) * ScaleParameters.SessionsPerWorker) > (sessionCountNow + ScaleParameters.SessionsPerWorker * ScaleParameters.SecurityServeInPercv) && (deltaMax < 0 || (deltaMax == 0 && ((sessionCountPredictNow - sessionCountPredictLater) > (ScaleParameters.SecurityServeInPercv * ScaleParameters.SessionsPerWorker))) || (_decreasingCount > ScaleParameters.ScaleDownNoIncreasingAfterMinutes) || (_scaleDownZeroAfterMinutesCounter > ScaleParameters.ScaleDownZeroAfterMinutes))))
                     {
                         if (_scaleDownMinCountsCounter > ScaleParameters.ScaleDownMinCounts)
                         {
                             _isScaleDownTime = true;
-                            _scaleDownnZeroAfterMinutesCounter = 0;
+                            _scaleDownZeroAfterMinutesCounter = 0;
                             int newWorkerCount = ((double)(sessionCountNow + ScaleParameters.AddSessionsForCalculation) / (double)ScaleParameters.SessionsPerWorker).RoundUp();
                             _workerRunningOrStarting = newWorkerCount;
                         }
@@ -766,26 +766,26 @@ namespace Shared
             /// <summary>
             /// Read all needed averaged session state data
             /// </summary>
-            /// <param name="locaTime"></param>
-            public void UpdateSessionVariables(DateTime locaTime)
+            /// <param name="localTime"></param>
+            public void UpdateSessionVariables(DateTime localTime)
             {
-                locaTime = locaTime.AddSeconds(0).RoundDown(TimeSpan.FromMinutes(1));
+                localTime = localTime.AddSeconds(0).RoundDown(TimeSpan.FromMinutes(1));
 
-                SiteCollectionState siteCollectionState = new SiteCollectionState().GetExactOrAverageSiteCollectionState(this.Tenant, SiteCollection, locaTime);
+                SiteCollectionState siteCollectionState = new SiteCollectionState().GetExactOrAverageSiteCollectionState(this.Tenant, SiteCollection, localTime);
                 if (siteCollectionState.Guid != Guid.Empty)
                 {
                     Log.Info(Tenant, "Set session data for AutoScaling site collection " + SiteCollection + " at " + siteCollectionState.LocalTime.ToString(), MethodBase.GetCurrentMethod().Name);
 
                     _sessionDataValid = true;
                     _sessionNowDateTimeLocal = siteCollectionState.LocalTime;
-                    _sessionNowDateTimeUtc = TimeZoneInfo.ConvertTimeToUtc(locaTime, _timeZone);
+                    _sessionNowDateTimeUtc = TimeZoneInfo.ConvertTimeToUtc(localTime, _timeZone);
 
                     _siteCollectionStateNow = siteCollectionState;
 
                     _siteCollectionStateLastMinute = new SiteCollectionState().GetExactOrAverageSiteCollectionState(this.Tenant, SiteCollection, _sessionNowDateTimeLocal.AddMinutes(-1));
                     _siteCollectionStateLastStartTimeMinutes = new SiteCollectionState().GetExactOrAverageSiteCollectionState(this.Tenant, SiteCollection, _sessionNowDateTimeLocal.AddMinutes(-ScaleParameters.WorkerDefaultStartupTimeInMinutes));
-                    _siteCollectionStateShouldNow = GetSiteCollectionStatePredicted(locaTime);
-                    _siteCollectionStatePredicted = GetSiteCollectionStatePredicted(locaTime.AddMinutes(((1 + ScaleParameters.SecurityServeInPercv) * ScaleParameters.WorkerDefaultStartupTimeInMinutes).RoundUp()));
+                    _siteCollectionStateShouldNow = GetSiteCollectionStatePredicted(localTime);
+                    _siteCollectionStatePredicted = GetSiteCollectionStatePredicted(localTime.AddMinutes(((1 + ScaleParameters.SecurityServeInPercv) * ScaleParameters.WorkerDefaultStartupTimeInMinutes).RoundUp()));
 
                     if (_workerActive < 0)
                     {
@@ -811,7 +811,7 @@ namespace Shared
                 }
                 else
                 {
-                    Log.Debug(Tenant, "No SiteCollectionState for " + SiteCollection + " at " + locaTime.ToString(), MethodBase.GetCurrentMethod().Name);
+                    Log.Debug(Tenant, "No SiteCollectionState for " + SiteCollection + " at " + localTime.ToString(), MethodBase.GetCurrentMethod().Name);
                     _sessionDataValid = false;
                 }
 
@@ -1086,7 +1086,7 @@ namespace Shared
                         tomorrowSessions = Convert.ToInt32((Math.Sin(0.7 * Math.PI * 2 * (m - (30)) / fromTotalMinutes) * maxSessions * 1));
                     }
 
-                    SiteCollectionState existing01 = new SiteCollectionState()
+                    SiteCollectionState todayState = new SiteCollectionState()
                     {
                         Guid = Guid.Empty,
                         SessionCountAll = sessions,
@@ -1101,7 +1101,7 @@ namespace Shared
                         SessionCountDiconnected = 0
                     };
 
-                    SiteCollectionState existing02 = new SiteCollectionState()
+                    SiteCollectionState tomorrowState = new SiteCollectionState()
                     {
                         Guid = Guid.Empty,
                         SessionCountAll = tomorrowSessions,
@@ -1116,14 +1116,14 @@ namespace Shared
                         SessionCountDiconnected = 0
                     };
 
-                    existing01.Guid = existing01.GetSpecialGuidFormTenantSiteCollectionLocalTime();
-                    existing02.Guid = existing02.GetSpecialGuidFormTenantSiteCollectionLocalTime();
+                    todayState.Guid = todayState.GetSpecialGuidFormTenantSiteCollectionLocalTime();
+                    tomorrowState.Guid = tomorrowState.GetSpecialGuidFormTenantSiteCollectionLocalTime();
 
-                    scContext = scContext.BulkInsert(existing01, m, 1000);
-                    scContext = scContext.BulkInsert(existing02, m, 1000);
+                    scContext = scContext.BulkInsert(todayState, m, 1000);
+                    scContext = scContext.BulkInsert(tomorrowState, m, 1000);
 
 
-                    Log.Info("Adding test data for simulation: " + existing01.LocalTime.ToString() + " - " + existing02.LocalTime.ToString(), MethodBase.GetCurrentMethod().Name);
+                    Log.Info("Adding test data for simulation: " + todayState.LocalTime.ToString() + " - " + tomorrowState.LocalTime.ToString(), MethodBase.GetCurrentMethod().Name);
                 }
 
                 scContext.SaveChanges();
