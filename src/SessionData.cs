@@ -92,10 +92,10 @@ namespace Shared
 
             try
             {
-                using (var session = new ScContext())
+                using (var db = new ScContext())
                 {
-                    session.SessionTestDatas.AddOrUpdate(this);
-                    session.SaveChanges();
+                    db.SessionTestDatas.AddOrUpdate(this);
+                    db.SaveChanges();
                 }
 
                 return true;

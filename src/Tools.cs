@@ -43,9 +43,9 @@ namespace Shared
             }
 
             // MD5 Hash
-            var x = new MD5CryptoServiceProvider();
-            var bs = Encoding.Default.GetBytes(TextToHash);
-            return BitConverter.ToString(x.ComputeHash(bs));
+            var md5 = new MD5CryptoServiceProvider();
+            var bytes = Encoding.Default.GetBytes(TextToHash);
+            return BitConverter.ToString(md5.ComputeHash(bytes));
         }
         public static Guid GetMd5HashAsGuid(string TextToHash)
         {
@@ -277,26 +277,26 @@ namespace Shared
         {
             public static Microsoft.Azure.Management.Fluent.Azure GetAzureAuthentication(Microsoft.Azure.Management.Fluent.Azure azureIdentity, string subscriptionId, EndPointKey tenant)
             {
-                bool neu = false;
+                bool needsNewAuthentication = false;
                 bool useDefaultSub = false;
                 if (azureIdentity == null)
                 {
-                    neu = true;
+                    needsNewAuthentication = true;
                 }
                 else
                 {
                     if (string.IsNullOrEmpty(subscriptionId))
                     {
-                        neu = true;
+                        needsNewAuthentication = true;
                         useDefaultSub = true;
                     }
                     else if (azureIdentity.SubscriptionId.ToLower() != subscriptionId.ToLower())
                     {
-                        neu = true;
+                        needsNewAuthentication = true;
                     }
                 }
 
-                if (neu)
+                if (needsNewAuthentication)
                 {
 
                     AzureEnvironment azureEnvironment = AzureEnvironment.AzureGlobalCloud;
