@@ -92,7 +92,6 @@ namespace Shared  // Do not change namespace, or you will need to change all imp
                 Log.Info("Reading hostpools from ARM", "GetWvd2Resources");
 
                 hostPools = await GetRestHostPoolsAsync(false);
-                string hostPoolsJson = JsonConvert.SerializeObject(hostPools);
 
                 var taskList = new List<Task<List<V2.SessionHost>>>();
                 foreach (var hostPool in OrEmptyIfNull(hostPools))
@@ -297,10 +296,8 @@ namespace Shared  // Do not change namespace, or you will need to change all imp
                     using (var httpClient = new HttpClient())
                     {
                         httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _accessTokenV2.Token);
-                        var task = httpClient.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseHeadersRead, new System.Threading.CancellationToken());
-                        var response = task.GetAwaiter().GetResult();
-                        var response2 = response.Content.ReadAsStringAsync();
-                        string payload = response2.GetAwaiter().GetResult();
+                        var response = httpClient.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseHeadersRead, new System.Threading.CancellationToken()).GetAwaiter().GetResult();
+                        string payload = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                         var root = JsonConvert.DeserializeObject<RestRootValue>(payload);
                         valueObject.value.AddRange(root.value);
                         valueObject.nextLink = root.nextLink;
@@ -333,8 +330,7 @@ namespace Shared  // Do not change namespace, or you will need to change all imp
                         httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _accessTokenV2.Token);
 
                         var response = await httpClient.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseHeadersRead, new System.Threading.CancellationToken());
-                        var response2 = response.Content.ReadAsStringAsync();
-                        string payload = await response2;
+                        string payload = await response.Content.ReadAsStringAsync();
 
                         var root = JsonConvert.DeserializeObject<RestRootValue>(payload);
                         valueObject.value.AddRange(root.value);
@@ -367,8 +363,7 @@ namespace Shared  // Do not change namespace, or you will need to change all imp
                 if (obj != null)
                     httpRequestMessage.Content = new StringContent(JsonConvert.SerializeObject(obj), Encoding.UTF8, "application/json");
 
-                var task = httpClient.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseHeadersRead, new System.Threading.CancellationToken());
-                var response = task.GetAwaiter().GetResult();
+                var response = httpClient.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseHeadersRead, new System.Threading.CancellationToken()).GetAwaiter().GetResult();
 
                 string s = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
 
@@ -406,8 +401,7 @@ namespace Shared  // Do not change namespace, or you will need to change all imp
                 if (obj != null)
                     httpRequestMessage.Content = new StringContent(JsonConvert.SerializeObject(obj), Encoding.UTF8, "application/json");
 
-                var task = httpClient.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseHeadersRead, new System.Threading.CancellationToken());
-                var response = await task;
+                var response = await httpClient.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseHeadersRead, new System.Threading.CancellationToken());
                 string s = await response.Content.ReadAsStringAsync();
 
                 // Check for success (Http code 200-299
