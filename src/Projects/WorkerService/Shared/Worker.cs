@@ -309,7 +309,7 @@ namespace Shared
                                 {
                                     if (!Task.WaitAll(tasks.Take(taskCounter).ToArray(), azureCallTimeoutInMillisec))
                                     {
-                                        Log.Error(tenant.Tenant, string.Format("Not all calls to Azure are back in time"), "ControlPowerStates");
+                                        Log.Error(tenant.Tenant, "Not all calls to Azure are back in time", "ControlPowerStates");
                                     }
                                 }
                                 catch
