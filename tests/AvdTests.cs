@@ -18,6 +18,8 @@ namespace SmartScale.Tests
                 db.Database.ExecuteSqlCommand("UPDATE EndPointKeys SET IsEnabled = 0");
                 db.Database.ExecuteSqlCommand("DELETE FROM Workers WHERE Id LIKE '11110000-%'");
                 db.Database.ExecuteSqlCommand("DELETE FROM EndPointKeys WHERE Tenant = {0}", Tenant.ToString());
+                // an earlier test's consolidation may have written its states in another minute
+                db.Database.ExecuteSqlCommand("DELETE FROM SiteCollectionStates WHERE Tenant = {0}", Tenant.ToString());
             }
             AddKey(Tenant, Configuration);
         }

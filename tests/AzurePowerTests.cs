@@ -121,6 +121,8 @@ namespace SmartScale.Tests
             try
             {
                 Assert.True(WaitUntil(() => PowerState("vm2") == "running" && PowerState("vm3") == "running", 45));
+                // the requests are stored as started, and not later on the workers of the next test
+                Assert.True(WaitUntil(() => new Worker(Guid.Parse(VmId(2))).UpdatePowerStateStarted && new Worker(Guid.Parse(VmId(3))).UpdatePowerStateStarted));
                 Assert.Equal(Running, new Worker(Guid.Parse(VmId(2))).UpdatePowerState);
                 Assert.Equal("running", PowerState("vm1"));
             }
