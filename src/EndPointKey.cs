@@ -48,6 +48,7 @@ namespace Shared
                     var tenantConfiguration = JsonConvert.DeserializeObject<SmartScale.TenantConfiguration>(key.Configuration);
                     Configuration = JsonConvert.SerializeObject(tenantConfiguration, Formatting.Indented);
                     CitrixMode = key.CitrixMode;
+                    LastUpdateFromAzureUtc = key.LastUpdateFromAzureUtc;
                 }
             }
         }

@@ -149,7 +149,7 @@ namespace SmartScale.Tests
         [Fact]
         public void LoadAccelerationIsMeasuredOverTheLastTenMinutes()
         {
-            DateTime now = DateTime.Parse("2018-02-03T18:55:25.3226922Z");
+            DateTime now = DateTime.UtcNow;
             var loadAcc = new Shared.SmartScale.LoadAcc();
             loadAcc.SessionOverTimes.Add(new Shared.SmartScale.LoadAcc.SessionOverTime { DateTimeUtc = now.AddMinutes(-12), SessionCount = 0, Load = 0 });
             loadAcc.SessionOverTimes.Add(new Shared.SmartScale.LoadAcc.SessionOverTime { DateTimeUtc = now.AddMinutes(-6), SessionCount = 10, Load = 100 });

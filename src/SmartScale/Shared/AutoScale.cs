@@ -56,6 +56,8 @@ namespace Shared
                         LastArmSubscriptionRefresh = DateTime.UtcNow;
                         _tenantConfiguration = new TenantConfiguration().GetTenantConfiguration(tenant);
                     }
+                    if (_tenantConfiguration.Tenant != tenant)
+                        _tenantConfiguration = new TenantConfiguration().GetTenantConfiguration(tenant);
 
                     WVD.GetWvd2Resources(renewArmToken).GetAwaiter().GetResult();
 
@@ -153,14 +155,14 @@ namespace Shared
 
 
 
-                                    worker.LastSessionCountAll = (int)sessionHost.Properties.Sessions;
-
                                     if (!(Math.Abs(((worker.LastSessionDataUtc ?? DateTime.MinValue) - DateTime.UtcNow).TotalSeconds) < 90) || (worker.LastSessionCountAll != (int)sessionHost.Properties.Sessions))
                                     {
-                                        worker.LastSessionCountConnected = worker.LastSessionCountAll;
+                                        worker.LastSessionCountConnected = (int)sessionHost.Properties.Sessions;
                                         worker.LastSessionCountDiconnected = 0;
                                         worker.LastSessionLoad = 0;
                                     }
+
+                                    worker.LastSessionCountAll = (int)sessionHost.Properties.Sessions;
 
 
 
@@ -934,7 +936,9 @@ namespace Shared
 
                 // Run every timeCycleInMilliseconds
 
-                Thread.Sleep(Rnd.Next(0, timeCycleInMilliseconds));
+                int startDelayInMilliseconds;
+                lock (Rnd) startDelayInMilliseconds = Rnd.Next(0, timeCycleInMilliseconds);
+                Thread.Sleep(startDelayInMilliseconds);
 
                 DateTime doAutoScaleForLocalTime = DateTime.MinValue;
 
@@ -995,7 +999,7 @@ namespace Shared
                                         }
 
                                         TimeSpan timeSpan = _sessionNowDateTimeUtc.Subtract(DateTime.UtcNow);
-                                        if (timeSpan.TotalMinutes > int.Parse(ConfigurationManager.AppSettings["AzureControl-SessionTimeBackValidInMinutes"]) || timeSpan.TotalMinutes > -int.Parse(ConfigurationManager.AppSettings["AzureControl-SessionTimeBackValidInMinutes"]))
+                                        if (timeSpan.TotalMinutes < int.Parse(ConfigurationManager.AppSettings["AzureControl-SessionTimeBackValidInMinutes"]) && timeSpan.TotalMinutes > -int.Parse(ConfigurationManager.AppSettings["AzureControl-SessionTimeBackValidInMinutes"]))
                                         {
                                             if (doAutoScaleForLocalTime != _sessionNowDateTimeLocal)
                                             {
@@ -1180,7 +1184,7 @@ namespace Shared
             public double SessionAccelerationPerMinute()
             {
                 double acceleration = 0;
-                DateTime now = DateTime.Parse("2018-02-03T18:55:25.3226922Z");
+                DateTime now = DateTime.UtcNow;
 
                 List<SessionOverTime> items = SessionOverTimes.Where(s => s.DateTimeUtc > now.AddMinutes(-_maxMinutesToLookBack)).OrderByDescending(s => s.DateTimeUtc).ToList();
 
@@ -1213,7 +1217,7 @@ namespace Shared
                 accelerationPerMinute.SessionsPerMinute = 0;
                 accelerationPerMinute.LoadPerMinute = 0;
 
-                DateTime now = DateTime.Parse("2018-02-03T18:55:25.3226922Z");
+                DateTime now = DateTime.UtcNow;
 
                 List<SessionOverTime> items = SessionOverTimes.Where(s => s.DateTimeUtc > now.AddMinutes(-_maxMinutesToLookBack)).OrderByDescending(s => s.DateTimeUtc).ToList();
 
