@@ -230,7 +230,7 @@ namespace Shared
              }
         }
 
-        public async void ControlPowerStatesAsync()
+        public async Task ControlPowerStatesAsync()
         {
             await Task.Run(() =>
             {
@@ -312,6 +312,10 @@ namespace Shared
                                         Log.Error(tenant.Tenant, "Not all calls to Azure are back in time", "ControlPowerStates");
                                     }
                                 }
+                                catch (AggregateException e)
+                                {
+                                    Log.Error(tenant.Tenant, "Calls to Azure failed: " + string.Join("; ", e.InnerExceptions.Select(x => x.Message)), "ControlPowerStates");
+                                }
                                 catch
                                 {
                                     //Nothing to do
@@ -330,13 +334,17 @@ namespace Shared
             int powerStateChangeRetryCount = int.Parse(ConfigurationManager.AppSettings["AzureControl-RetryCount"]);
             int powerStateChangeWaitTimeInMinutesForReCheck = int.Parse(ConfigurationManager.AppSettings["AzureControl-WaitForCheckPowerStateAgainInMinutes"]);
 
-            //Login
-            azureIdentity = Tools.Azure.GetAzureAuthentication(
-                azureIdentity,
-                linkedAzureVm.SubscriptionId.ToString(),
-                tenant);
+            //Login (one task of the tenant at a time, as the identity is shared)
+            IVirtualMachine azureVm;
+            lock (tenant)
+            {
+                azureIdentity = Tools.Azure.GetAzureAuthentication(
+                    azureIdentity,
+                    linkedAzureVm.SubscriptionId.ToString(),
+                    tenant);
 
-            IVirtualMachine azureVm = azureIdentity.VirtualMachines.GetById(linkedAzureVm.VmId);
+                azureVm = azureIdentity.VirtualMachines.GetById(linkedAzureVm.VmId);
+            }
             try
             {
                 //Get current power state
