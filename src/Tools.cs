@@ -109,7 +109,7 @@ namespace Shared
                 var body = string.Format(resource, appId, WebUtility.UrlEncode(appSecret));
                 var requestContent = new StringContent(body, Encoding.UTF8, "application/x-www-form-urlencoded");
 
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 var responseGetToken = client.PostAsync(urlGetToken, requestContent).Result;
                 var tokenContent = responseGetToken.Content.ReadAsStringAsync().Result;
                 dynamic dataGetToken = JsonConvert.DeserializeObject(tokenContent);
@@ -239,9 +239,9 @@ namespace Shared
                     throw new ArgumentOutOfRangeException();
                 }
 
-                if (failedAttempts < DelayPerAttemptInSeconds.Length)
+                if (failedAttempts <= DelayPerAttemptInSeconds.Length)
                 {
-                    return DelayPerAttemptInSeconds[failedAttempts];
+                    return DelayPerAttemptInSeconds[failedAttempts - 1];
                 }
 
                 return DelayPerAttemptInSeconds.Last();
@@ -282,6 +282,7 @@ namespace Shared
                 if (azureIdentity == null)
                 {
                     needsNewAuthentication = true;
+                    useDefaultSub = string.IsNullOrEmpty(subscriptionId);
                 }
                 else
                 {

@@ -177,7 +177,7 @@ namespace Shared  // Do not change namespace, or you will need to change all imp
                 new HttpRequestMessage(HttpMethod.Get, $"{RessourceMgmtUri}/subscriptions/{subscription}/resources?$filter=resourceType eq 'Microsoft.DesktopVirtualization/hostpools'&api-version={ApiManagement}"),
                 log
                 );
-            foreach (var item in hostPoolsBasic)
+            foreach (var item in OrEmptyIfNull(hostPoolsBasic))
             {
                 // Call API to retrieve details
                 var hostpool = await WorkRestResourceFromRestAsync<V2.HostPool>(
@@ -357,7 +357,7 @@ namespace Shared  // Do not change namespace, or you will need to change all imp
             {
                 // Authenticate/re-authenticate if necessary
                 RefreshWvdAuthentication(log: true);
-                var httpClient = new HttpClient();
+                using var httpClient = new HttpClient();
                 httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _accessTokenV2.Token);
 
                 if (obj != null)
@@ -395,7 +395,7 @@ namespace Shared  // Do not change namespace, or you will need to change all imp
             {
                 // Authenticate
                 RefreshWvdAuthentication(log: true);
-                var httpClient = new HttpClient();
+                using var httpClient = new HttpClient();
                 httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _accessTokenV2.Token);
 
                 if (obj != null)
@@ -508,7 +508,7 @@ namespace Shared  // Do not change namespace, or you will need to change all imp
                         $"resource=https://management.core.windows.net%2F&client_id={AppId}&client_secret={WebUtility.UrlEncode(AppSecret)}&grant_type=client_credentials",  // Service principal client secret grant
                         System.Text.Encoding.UTF8, "application/x-www-form-urlencoded");
 
-                    var request = new HttpClient();
+                    using var request = new HttpClient();
 
                     _accessTokenV2 = JsonConvert.DeserializeObject<AccessToken>(
                         request.PostAsync(url, paramContent).GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult());
@@ -538,7 +538,7 @@ namespace Shared  // Do not change namespace, or you will need to change all imp
                         $"resource=https://graph.microsoft.com&client_id={AppId}&client_secret={WebUtility.UrlEncode(AppSecret)}&grant_type=client_credentials",  // Service principal client secret grant
                         System.Text.Encoding.UTF8, "application/x-www-form-urlencoded");
 
-                    var request = new HttpClient();
+                    using var request = new HttpClient();
                     _accessTokenGraph = JsonConvert.DeserializeObject<AccessToken>(
                         request.PostAsync(url, paramContent).GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult());
 
