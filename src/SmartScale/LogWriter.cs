@@ -88,6 +88,7 @@ public class LogWriter
 
         //Continue writing to the log file
         Message = "(" + Thread.CurrentThread.ManagedThreadId + ") " + Message;
+        _lockSlim.EnterWriteLock();
         //Roll over logfile, if it's too big
         try
         {
@@ -104,7 +105,6 @@ public class LogWriter
         }
 
         //Write to file
-        _lockSlim.EnterWriteLock();
         try
         {
             using (StreamWriter Writer = new StreamWriter(FilePath + "\\" + FileName, true))
